@@ -55,61 +55,13 @@ namespace Stubs
             using (client)
             using (NetworkStream stream = client.GetStream())
             {
-                byte type;
-                byte[] message;
                 try
                 {
+                    byte type;
+                    byte[] message;
                     while ((message = ReadMessage(stream, out type)) != null)
                     {
-                        MemoryStream reply = new MemoryStream();
-                        BinaryWriter writer = new BinaryWriter(reply, Encoding.Unicode);
-                        if (type == 0x12)
-                        {
-                            // VERSION at offset 11 (6 bytes), ENCRYPTION at offset 17 (1 byte): not supported.
-                            writer.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2 });
-                        }
-                        else if (type == 0x10)
-                        {
-                            writer.Write((byte)0xAD);
-                            writer.Write((short)10);
-                            writer.Write(new byte[] { 1, 0x74, 0, 0, 4, 0, 11, 0, 0, 0 });
-                            WriteDone(writer, 0, 0);
-                        }
-                        else if (type == 0x01)
-                        {
-                            int headers = BitConverter.ToInt32(message, 0);
-                            string text = Encoding.Unicode.GetString(message, headers, message.Length - headers).Trim();
-                            Match set = Regex.Match(text, "^SET CONTEXT_INFO 0x([0-9A-F]*)$", RegexOptions.IgnoreCase);
-                            if (set.Success)
-                            {
-                                string hex = set.Groups[1].Value;
-                                context = new byte[Math.Min(hex.Length / 2, 128)];
-                                for (int i = 0; i < context.Length; ++i)
-                                    context[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
-                                WriteDone(writer, 0, 0);
-                            }
-                            else if (Regex.IsMatch(text, @"^SELECT CONTEXT_INFO\(\)$", RegexOptions.IgnoreCase))
-                            {
-                                // One nullable varbinary(128) column without a name, then one row.
-                                writer.Write(new byte[] { 0x81, 1, 0, 0, 0, 0, 0, 1, 0, 0xA5, 128, 0, 0, 0xD1 });
-                                writer.Write((ushort)(context == null ? 0xFFFF : context.Length));
-                                writer.Write(context ?? new byte[0]);
-                                WriteDone(writer, 0x10, 1);
-                            }
-                            else
-                            {
-                                string error = "The SQL Server stand-in does not serve: " + text;
-                                writer.Write((byte)0xAA);
-                                writer.Write((short)(14 + 2 * error.Length));
-                                writer.Write(50000);
-                                writer.Write(new byte[] { 1, 16 });
-                                writer.Write((short)error.Length);
-                                writer.Write(error.ToCharArray());
-                                writer.Write(new byte[6]);
-                                WriteDone(writer, 0x02, 0);
-                            }
-                        }
-                        byte[] payload = reply.ToArray();
+                        byte[] payload = Answer(type, message, ref context);
                         byte[] header = { 0x04, 0x01, (byte)((payload.Length + 8) >> 8), (byte)(payload.Length + 8), 0, 0, 1, 0 };
                         stream.Write(header, 0, 8);
                         stream.Write(payload, 0, payload.Length);
@@ -117,6 +69,60 @@ namespace Stubs
                 }
                 catch (IOException) { }
             }
+        }
+
+        // The reply to one prelogin, login or SQL batch message.
+        static byte[] Answer(byte type, byte[] message, ref byte[] context)
+        {
+            MemoryStream reply = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(reply, Encoding.Unicode);
+            if (type == 0x12)
+            {
+                // VERSION at offset 11 (6 bytes), ENCRYPTION at offset 17 (1 byte): not supported.
+                writer.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2 });
+            }
+            else if (type == 0x10)
+            {
+                writer.Write((byte)0xAD);
+                writer.Write((short)10);
+                writer.Write(new byte[] { 1, 0x74, 0, 0, 4, 0, 11, 0, 0, 0 });
+                WriteDone(writer, 0, 0);
+            }
+            else if (type == 0x01)
+            {
+                int headers = BitConverter.ToInt32(message, 0);
+                string text = Encoding.Unicode.GetString(message, headers, message.Length - headers).Trim();
+                Match set = Regex.Match(text, "^SET CONTEXT_INFO 0x([0-9A-F]*)$", RegexOptions.IgnoreCase);
+                if (set.Success)
+                {
+                    string hex = set.Groups[1].Value;
+                    context = new byte[Math.Min(hex.Length / 2, 128)];
+                    for (int i = 0; i < context.Length; ++i)
+                        context[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+                    WriteDone(writer, 0, 0);
+                }
+                else if (Regex.IsMatch(text, @"^SELECT CONTEXT_INFO\(\)$", RegexOptions.IgnoreCase))
+                {
+                    // One nullable varbinary(128) column without a name, then one row.
+                    writer.Write(new byte[] { 0x81, 1, 0, 0, 0, 0, 0, 1, 0, 0xA5, 128, 0, 0, 0xD1 });
+                    writer.Write((ushort)(context == null ? 0xFFFF : context.Length));
+                    writer.Write(context ?? new byte[0]);
+                    WriteDone(writer, 0x10, 1);
+                }
+                else
+                {
+                    string error = "The SQL Server stand-in does not serve: " + text;
+                    writer.Write((byte)0xAA);
+                    writer.Write((short)(14 + 2 * error.Length));
+                    writer.Write(50000);
+                    writer.Write(new byte[] { 1, 16 });
+                    writer.Write((short)error.Length);
+                    writer.Write(error.ToCharArray());
+                    writer.Write(new byte[6]);
+                    WriteDone(writer, 0x02, 0);
+                }
+            }
+            return reply.ToArray();
         }
 
         static void WriteDone(BinaryWriter writer, short status, long rowCount)
