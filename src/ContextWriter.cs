@@ -67,8 +67,8 @@ namespace MinoTia.Security.Authorization.ContextWriter
             if (domain == null)
                 domain = "";
             // The domain takes a fixed 26-byte slot after the 2-byte flag, so the keys always
-            // start at byte 28. A longer domain is not cut, so it pushes the keys later.
-            string paddedDomain = domain.PadRight(26);
+            // start at byte 28. A longer domain is cut to 26 characters.
+            string paddedDomain = domain.PadRight(26).Substring(0, 26);
             // Non-ASCII characters become '?'.
             byte[] domainBytes = Encoding.ASCII.GetBytes(paddedDomain);
             // Write the domain bytes after the super user flag.
@@ -89,9 +89,9 @@ namespace MinoTia.Security.Authorization.ContextWriter
                 if (ss[i].Trim() == string.Empty)
                     continue;
                 // Each key is written as four hex digits, so 10 becomes 000A and 300 becomes 012C.
-                // The layout assumes keys from 0 to 65535; a larger key widens its slot and shifts
-                // the keys after it. A non-numeric key throws FormatException.
-                cmdText += int.Parse(ss[i]).ToString("X2").PadLeft(4, '0');
+                // Keys run from 0 to 65535; a key outside that range throws OverflowException and
+                // a non-numeric key throws FormatException.
+                cmdText += ushort.Parse(ss[i]).ToString("X2").PadLeft(4, '0');
             }
             return cmdText;
         }

@@ -39,12 +39,15 @@ namespace Tests
             string result = RunExample("acme", "1", "10,,300", "7");
 
             Assert.Equal("0x0001" + "61636D65" + string.Concat(Enumerable.Repeat("20", 22)) + "000A012C0007 Closed", result);
+            Assert.Equal("0x0000" + string.Concat(Enumerable.Repeat("61", 26)) + "000A Closed", RunExample(new string('a', 27), "", "10"));
         }
 
-        [Fact]
-        public void WriteContextRejectsANonNumericKeyAndTheOperationFails()
+        [Theory]
+        [InlineData("10,x")]
+        [InlineData("70000")]
+        public void WriteContextRejectsAKeyThatIsNotFrom0To65535AndTheOperationFails(string pks)
         {
-            AggregateException failure = Assert.Throws<AggregateException>(() => RunExample("acme", "", "10,x"));
+            AggregateException failure = Assert.Throws<AggregateException>(() => RunExample("acme", "", pks));
 
             Assert.IsAssignableFrom<FaultException>(failure.InnerException);
         }
