@@ -23,7 +23,7 @@ namespace MinoTia.Security.Authorization.ContextWriter
         {
             string currentDomain = GetContextString(GetContextClaimSet(CurrentDomainClaimType), CurrentDomainClaimType);
             // Any non-empty value counts as super-user, so even "false" gives true.
-            bool isSuperUser = string.IsNullOrEmpty(GetContextString(GetContextClaimSet(SuperUserClaimType), SuperUserClaimType)) ? false : true;
+            bool isSuperUser = !string.IsNullOrEmpty(GetContextString(GetContextClaimSet(SuperUserClaimType), SuperUserClaimType));
             string pks = GetContextString(GetContextClaimSet(PKsClaimType), PKsClaimType);
 
             // With no caller context or claim, the key list is blank and no keys are written.
@@ -61,7 +61,7 @@ namespace MinoTia.Security.Authorization.ContextWriter
         private static string SetContextInfo(string pks, string domain, bool isSuperUser)
         {
             string cmdText = "SET CONTEXT_INFO 0x";
-            cmdText += (isSuperUser == true ? "0001" : "0000");
+            cmdText += (isSuperUser ? "0001" : "0000");
 
             // pad domain
             if (domain == null)
@@ -80,18 +80,18 @@ namespace MinoTia.Security.Authorization.ContextWriter
             // Fill the 50 pks
             if (pks == null)
                 pks = "";
-            string[] ss = pks.Split(',');
+            string[] keys = pks.Split(',');
             // Only the first 50 comma-separated entries are read. Blank entries are skipped and
             // leave no gap.
-            for (int i = 0; i < Math.Min(ss.Length, 50); ++i)
+            for (int i = 0; i < Math.Min(keys.Length, 50); ++i)
             {
                 // skip white spaces.
-                if (ss[i].Trim() == string.Empty)
+                if (keys[i].Trim() == string.Empty)
                     continue;
                 // Each key is written as four hex digits, so 10 becomes 000A and 300 becomes 012C.
                 // Keys run from 0 to 65535; a key outside that range throws OverflowException and
                 // a non-numeric key throws FormatException.
-                cmdText += ushort.Parse(ss[i]).ToString("X2").PadLeft(4, '0');
+                cmdText += ushort.Parse(keys[i]).ToString("X2").PadLeft(4, '0');
             }
             return cmdText;
         }
