@@ -46,8 +46,7 @@ namespace MinoTia.Security.Authorization.ContextWriter
             }
             finally
             {
-                if (command != null)
-                    ((IDisposable)command).Dispose();
+                command.Dispose();
             }
         }
 
@@ -74,8 +73,7 @@ namespace MinoTia.Security.Authorization.ContextWriter
             }
             finally
             {
-                if (command != null)
-                    ((IDisposable)command).Dispose();
+                command.Dispose();
             }
         }
         
@@ -98,8 +96,7 @@ namespace MinoTia.Security.Authorization.ContextWriter
             }
             finally
             {
-                if (command != null)
-                    ((IDisposable)command).Dispose();
+                command.Dispose();
             }
         }
     }
